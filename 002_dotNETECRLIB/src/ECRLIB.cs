@@ -24,6 +24,8 @@ namespace dotNET_ECRLIB
 
         private static FuncLib fn = new FuncLib();
         private static string MIRROR_MSG = "";
+        private static byte[] MIRROR_MSG_BYTES = new byte[0];
+        private static string MIRROR_MSG_OF_BYTES = null;
         private static Logging logging = new Logging();
         private static int ecrType = 7;
         private static bool btConnStatus = false;
@@ -533,7 +535,7 @@ namespace dotNET_ECRLIB
                         }
                         else
                         {
-                            MIRROR_MSG = Bytes2String2(response, 5, 30);
+                            MIRROR_MSG = MirrorFromFrame(response, 5);
                         }
 
                         logging.WriteLog_1(log, "MIRROR MSG RCVD - " + MIRROR_MSG, szOutFile);
@@ -549,7 +551,7 @@ namespace dotNET_ECRLIB
                         }
                         else
                         {
-                            MIRROR_MSG = Bytes2String2(response, 6, 30);
+                            MIRROR_MSG = MirrorFromFrame(response, 6);
                         }
 
                         logging.WriteLog_1(log, "MIRROR MSG RCVD - " + MIRROR_MSG, szOutFile);
@@ -632,7 +634,7 @@ namespace dotNET_ECRLIB
                                 }
                                 else
                                 {
-                                    MIRROR_MSG = Bytes2String2(response, 5, 30);
+                                    MIRROR_MSG = MirrorFromFrame(response, 5);
                                 }
                                 logging.WriteLog_1(log, "MIRROR MSG RCVD - " + MIRROR_MSG, szOutFile);
                                 verifyTxnResp = 1;
@@ -1063,17 +1065,35 @@ namespace dotNET_ECRLIB
         public static string mirrorMessage()
         {
             byte[] ret = new byte[30];
-            return "";
+            return MIRROR_MSG;
         }
 
+        // The mirror text as the hex of the bytes the terminal sent, so Arabic (UTF-8) survives.
         public static string mirrorMessageArabic()
         {
             string hexAsString = "";
+            string msg = MIRROR_MSG;
+            byte[] ret = ((object)msg == MIRROR_MSG_OF_BYTES) ? MIRROR_MSG_BYTES : String2Bytes(msg);
+            hexAsString = fn.HexToAscString2(ret, ret.Length);
             return hexAsString;
+        }
+
+        // Keeps the 30 bytes of mirror text at pos beside the text that MIRROR_MSG is set to.
+        private static string MirrorFromFrame(byte[] response, int pos)
+        {
+            byte[] msgBytes = new byte[30];
+            fn.MoveIt(msgBytes, response, 0, pos, 30);
+            MIRROR_MSG_BYTES = msgBytes;
+            MIRROR_MSG_OF_BYTES = Bytes2String2(response, pos, 30);
+            return MIRROR_MSG_OF_BYTES;
         }
 
         public static void sendCancel()
         {
+            byte[] cancelCmd = new byte[4];
+            fn.MoveIt(cancelCmd, "\x02\x0C\x03", 0, 0, 3);
+            cancelCmd[3] = fn.CalcLRC(cancelCmd, 1, 2);
+            if (comms != null && ecrlib != null) comms.SendData(ecrlib.log, ecrlib.szOutFile, cancelCmd, 4);
         }
 
         public bool checkDeviceFn(out byte[] tid)
