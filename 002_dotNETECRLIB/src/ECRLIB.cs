@@ -72,7 +72,11 @@ namespace dotNET_ECRLIB
 
         public static ECRLIB GetInstance()
         {
-            if (ecrlib == null) ecrlib = new ECRLIB();
+            if (ecrlib == null)
+            {
+                ecrlib = new ECRLIB();
+                btConnTmr.Elapsed += ecrlib.btConnTmr_Elapsed;
+            }
             return ecrlib;
         }
 
@@ -1325,7 +1329,11 @@ namespace dotNET_ECRLIB
             SetComms(1, cm);
             if (comms != null)
             {
-                if (comms.GetCommsType() == 3) comms.OpenConnection(log, szOutFile);
+                if (comms.GetCommsType() == 3)
+                {
+                    comms.OpenConnection(log, szOutFile);
+                    btConnTmr.Start();
+                }
             }
         }
     }
