@@ -112,8 +112,9 @@ namespace dotNET_ECRLIB
             }
         }
 
-        // Mode 0: what arrives within the timeout. Mode 1: one terminal message, a lone byte (ACK)
-        // or a frame from STX through ETX and the LRC. Bytes read, <= 0 on timeout or failure.
+        // Mode 0: what arrives within the timeout, until the line is quiet for READ_GAP_MS. Mode 1: one
+        // terminal message, a lone byte (ACK) or a frame from STX through ETX and the LRC (an ETX is
+        // looked for from [3] on, past a response's two length bytes). Bytes read, <= 0 on timeout or failure.
         public int ReadData(int log, string file, out byte[] buf, int timeoutSeconds, int mode, int len)
         {
             MemoryStream got = new MemoryStream();
