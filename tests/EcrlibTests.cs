@@ -94,7 +94,7 @@ namespace Tests
                     }
                     Thread.Sleep(20);
                 }
-            });
+            }) { IsBackground = true };
             poll.Start();
             Purchase("33", "A");
             poll.Join(1000);
@@ -113,7 +113,7 @@ namespace Tests
             {
                 while (!ECRLIB.mirrorMessage().StartsWith("INSERT CARD")) Thread.Sleep(20);
                 ECRLIB.sendCancel();
-            });
+            }) { IsBackground = true };
             cancel.Start();
             ecr.SetComms(1, "127.0.0.1");
             int ret = ecr.Start_Send(Stand.A("PUR"), Stand.A("7"), Stand.A("34"), Stand.A("100"), Stand.Z("E"), Stand.Z(""), Stand.Z(""), Stand.Z(""), Stand.Z(""), 0, 1, buffer, 32817, new byte[1], 0);
