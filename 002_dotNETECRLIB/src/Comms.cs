@@ -119,13 +119,11 @@ namespace dotNET_ECRLIB
         {
             MemoryStream got = new MemoryStream();
             DateTime deadline = DateTime.Now.AddSeconds(timeoutSeconds);
-            int b = ReadByte(deadline);
-            if (b >= 0) got.WriteByte((byte)b);
-            while (b >= 0)
+            int b;
+            while ((b = ReadByte(mode == 1 || got.Length == 0 ? deadline : DateTime.Now.AddMilliseconds(READ_GAP_MS))) >= 0)
             {
+                got.WriteByte((byte)b);
                 if (mode == 1 && ((got.Length == 1 && b != STX) || (got.Length > 4 && got.GetBuffer()[got.Length - 2] == ETX))) break;
-                b = ReadByte(mode == 1 ? deadline : DateTime.Now.AddMilliseconds(READ_GAP_MS));
-                if (b >= 0) got.WriteByte((byte)b);
             }
             int n = (mode == 1 && got.Length > 1 && b < 0) ? 0 : (int)got.Length;
             buf = new byte[Math.Max(len, n)];
