@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using dotNET_ECRLIB;
@@ -135,6 +138,53 @@ namespace Tests
             byte[] buffer = ecr.StartAUCECRTran(Stand.A("PUR"), Stand.A("7"), Stand.A("36"), Stand.A("100"), Stand.Z("E"), Stand.Z(""), Stand.Z(""), Stand.Z(""), Stand.Z(""), "127.0.0.2", 1);
             Assert.All(buffer, b => Assert.Equal(0, b));
             Assert.Null(ecr.checkDevice2("127.0.0.2"));
+        }
+
+        [Fact]
+        public void NullFieldsNeitherFailNorBlockTheTransaction()
+        {
+            byte[] buffer = ecr.StartAUCECRTran(Stand.A("PUR"), Stand.A("7"), Stand.A("38"), Stand.A("100"), Stand.Z("E"), null, null, null, null, "127.0.0.1", 1);
+            Assert.StartsWith("PUR;007;0000000038;", Stand.Text(buffer));
+
+            // a null language field throws once the transaction has begun; the next one still runs
+            ecr.StartAUCECRTran(Stand.A("PUR"), Stand.A("7"), Stand.A("39"), Stand.A("100"), null, null, null, null, null, "127.0.0.1", 1);
+            Assert.StartsWith("PUR;007;0000000040;", Stand.Text(Purchase("40", "E")));
+        }
+
+        [Fact]
+        public void AReplyThatIsNoFrameIsAnsweredWithNak()
+        {
+            MemoryStream sent = new MemoryStream();
+            terminal.Stop();
+            TcpListener garbled = new TcpListener(IPAddress.Loopback, Comms.ECR_PORT);
+            garbled.Start();
+            Thread serve = new Thread(() =>
+            {
+                using (TcpClient client = garbled.AcceptTcpClient())
+                {
+                    NetworkStream s = client.GetStream();
+                    s.ReadExactly(new byte[4]); // start command
+                    s.WriteByte(0x06);
+                    while (s.ReadByte() != 0x03) { } // the request, up to ETX
+                    s.ReadByte();
+                    s.WriteByte(0x00); // a reply that is no frame
+                    int b;
+                    while ((b = s.ReadByte()) >= 0 && b != 0x0F) sent.WriteByte((byte)b); // up to the retry request
+                }
+            }) { IsBackground = true };
+            try
+            {
+                serve.Start();
+                Purchase("41", "E");
+                serve.Join(5000);
+            }
+            finally
+            {
+                garbled.Stop();
+                terminal.Start(Comms.ECR_PORT);
+            }
+
+            Assert.Equal(0x15, sent.ToArray().First());
         }
     }
 }

@@ -185,6 +185,8 @@ namespace dotNET_ECRLIB
             }
             catch (Exception e)
             {
+                logging.WriteLog_1(log, "EXCEPTION IN TXN: " + e.Message, szOutFile);
+                IN_START_SEND = 0;
             }
             return retBuffer;
         }
@@ -206,6 +208,8 @@ namespace dotNET_ECRLIB
             }
             catch (Exception e)
             {
+                logging.WriteLog_1(log, "EXCEPTION IN TXN: " + e.Message, szOutFile);
+                IN_START_SEND = 0;
             }
             return retBuffer;
         }
@@ -471,6 +475,7 @@ namespace dotNET_ECRLIB
                         fn.ClrIt(retryRquested, 0, retryRquested.Length);
                         if (fn.GetBytesFromFile(out retryRquested, retryFName, 3) == 1)
                         {
+                            timeOut_tmp = 0;
                             for (int i = 0; i < 3; i++)
                             {
                                 if (retryRquested[i] - 0x30 >= 0 && retryRquested[i] - 0x30 <= 9)
@@ -653,7 +658,7 @@ namespace dotNET_ECRLIB
                             if (retry_5 < 4)
                             {
                                 errVal = 0;
-                                errVal = comms.SendData(log, szOutFile, new byte[1] { 0x06 }, 1);
+                                errVal = comms.SendData(log, szOutFile, new byte[1] { 0x15 }, 1);
                                 logging.WriteLog_1(log, "(SENT NAK)LRC ERROR IN TXN RESPONSE", szOutFile);
                                 logging.WriteLog_1(log, "DLL LRC = " + fn.HexToAscString2(new byte[1] { retVerLRC }, 1) + "   DATA LEN : " + respLen.ToString(), szOutFile);
                                 logging.WriteLog_1(log, "RAW DATA= " + fn.HexToAscString2(response, respLen), szOutFile);
@@ -1300,7 +1305,7 @@ namespace dotNET_ECRLIB
         }
 
         private static byte[] String2Bytes(string s) { return Encoding.ASCII.GetBytes(s); }
-        private static string Bytes2String(byte[] b) { return Encoding.ASCII.GetString(b); }
+        private static string Bytes2String(byte[] b) { return b == null ? "" : Encoding.ASCII.GetString(b); }
         private static string Bytes2String2(byte[] b, int pos, int ln) { return Encoding.ASCII.GetString(b, pos, ln); }
 
         public bool getBtConnStatus()
