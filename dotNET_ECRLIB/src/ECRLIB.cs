@@ -124,7 +124,6 @@ namespace dotNET_ECRLIB
                 else if (commsType != comms.GetCommsType() || valueIPOrPort != comms.GetCommsDest())
                 {
                     comms.CloseConnection(log, szOutFile, 1);
-                    comms = null;
                     comms = new Comms(commsType, valueIPOrPort, logging);
                 }
             }
@@ -220,24 +219,15 @@ namespace dotNET_ECRLIB
             bool responseReceived = false;
             int timeOut = 400;
 
-            byte[] buffer = new byte[MAX_WRITE];
             byte[] startCmd = new byte[4];
             byte[] respMsg = new byte[MAX_WRITE];
-            byte[] txnReq = new byte[MAX_WRITE];
             byte[] txnACK = new byte[10000];
-            byte[] Msg_Id = new byte[16];
-            byte[] ECR_No = new byte[6];
-            byte[] Trans_Amt = new byte[6];
-            byte[] ECR_Recpt_No = new byte[6];
             byte[] response = new byte[MAX_WRITE];
-            byte[] response_bck = new byte[MAX_WRITE];
             int errVal = 0;
             int len = 0;
-            int lrc = 0;
             int txnReqLen = 0;
             int retryCnt = 0;
             int respLen = 0;
-            int bufLen = 0;
             int verifyTxnResp = 0;
             byte[] retBuffer = new byte[20000];
             int retry_5 = 0;
@@ -247,10 +237,9 @@ namespace dotNET_ECRLIB
             int timeOut_tmp = 0;
 
             // DLL Version
-            string versionString = ECRLIB_VER;
             if (!Directory.Exists("Logs")) Directory.CreateDirectory("Logs");
-            logging.WriteLog_1(log, "#=============== CustomDLL: " + versionString + " =============# [TXN] - " + commsType.ToString(), szOutFile);
-            logging.WriteLog_1(log, "#=============== CustomDLL: " + versionString + " =============# [TXN] - " + commsType.ToString(), szOutFile_rcvd);
+            logging.WriteLog_1(log, "#=============== CustomDLL: " + ECRLIB_VER + " =============# [TXN] - " + commsType.ToString(), szOutFile);
+            logging.WriteLog_1(log, "#=============== CustomDLL: " + ECRLIB_VER + " =============# [TXN] - " + commsType.ToString(), szOutFile_rcvd);
 
             if (IN_START_SEND == 0xf1)
             {
@@ -291,7 +280,6 @@ namespace dotNET_ECRLIB
             txnReqLen = BuildReqMsg(Msg_ID1, ECR_No1, ECR_Recpt_No1, Trans_Amt1, addfield1a, addfield2a, addfield3a, addfield4a, addfield5a, log, respMsg, ecrConst, CustomData, CustomDataLn);
             if (txnReqLen > 1000)
             {
-                txnReqLen &= 0xff;
                 logging.WriteLog_1(log, "ERROR IN VALIDATING REQUEST - CHECK LOGFILE 3", szOutFile);
                 return (0xf0);
             }
@@ -457,7 +445,6 @@ namespace dotNET_ECRLIB
             retry_5 = 0;
             responseReceived = false;
             respLen = 0;
-            bufLen = 0;
             int errVal2 = -99;
             do
             {
@@ -590,7 +577,6 @@ namespace dotNET_ECRLIB
                                 break;
                             }
                         }
-                        int ETX_tmp = 0;
 
                         byte retVerLRC = fn.CalcLRC(response, STX_index + 1, ETX_index);
 
@@ -605,7 +591,6 @@ namespace dotNET_ECRLIB
                                 fn.MoveIt(Trans_Amt_tmp, Trans_Amt1, 0, 0, Trans_Amt_tmp.Length);
 
                                 int ret = ExtractResponse(txnACK, respLen, retBuffer, ecrType, ECR_No1, ECR_Recpt_No1, Trans_Amt_tmp, 1, Msg_ID1, log);
-                                Trans_Amt_tmp = null;
                                 if (ret == 2)
                                 {
                                     logging.WriteLog_1(log, "RETRY -- RESPONSE FROM TERMINAL NOT VERIFIED", szOutFile);
@@ -657,7 +642,6 @@ namespace dotNET_ECRLIB
 
                             if (retry_5 < 4)
                             {
-                                errVal = 0;
                                 errVal = comms.SendData(log, szOutFile, new byte[1] { 0x15 }, 1);
                                 logging.WriteLog_1(log, "(SENT NAK)LRC ERROR IN TXN RESPONSE", szOutFile);
                                 logging.WriteLog_1(log, "DLL LRC = " + fn.HexToAscString2(new byte[1] { retVerLRC }, 1) + "   DATA LEN : " + respLen.ToString(), szOutFile);
@@ -695,7 +679,6 @@ namespace dotNET_ECRLIB
                             logging.WriteLog_1(log, "RCVD SOME DATA; NOT GOOD RESPONSE; TRY AGAIN", szOutFile);
                             if (retry_5 == 0)
                             {
-                                errVal = 0;
                                 errVal = comms.SendData(log, szOutFile, new byte[1] { 0x15 }, 1);
                             }
                             retry_5++;
@@ -710,7 +693,6 @@ namespace dotNET_ECRLIB
                                     comms.OpenConnection(log, szOutFile);
                                 }
 
-                                errVal = 0;
                                 errVal = comms.SendData(log, szOutFile, new byte[3] { 0x02, 0x0F, 0x03 }, 3);
                                 verifyEcrNo = 1;
 
@@ -742,7 +724,6 @@ namespace dotNET_ECRLIB
                             comms.OpenConnection(log, szOutFile);
                         }
 
-                        errVal = 0;
                         errVal = comms.SendData(log, szOutFile, new byte[3] { 0x02, 0x0F, 0x03 }, 3);
                         verifyEcrNo = 1;
 
@@ -780,7 +761,6 @@ namespace dotNET_ECRLIB
                 {
                     logging.WriteLog_1(log, "RESPONSE FOR TXN REQUEST RECEIVED OK", szOutFile);
 
-                    errVal = 0;
                     errVal = comms.SendData(log, szOutFile, new byte[1] { 0x06 }, 1); // Send ACK for Response
                     if (errVal != 1)
                     {
@@ -931,119 +911,86 @@ namespace dotNET_ECRLIB
 
         private string PrepareHeaderForLog(InputData inp)
         {
-            int len = 0;
             string str = "TXN: ";
-            len += 5;
 
             str += Bytes2String(inp.Msg_ID);
-            len += 3;
             str += "; ";
-            len += 2;
 
             str += "ECR NO: ";
-            len += 7;
             str += Bytes2String(inp.ECR_No);
-            len += S_ECR_No;
             str += "; ";
-            len += 2;
 
             str += "ECR RCPT NO: ";
-            len += 13;
             str += Bytes2String(inp.ECR_Recpt_No);
-            len += S_ECR_Recpt_No;
             str += "; ";
-            len += 2;
 
             str += "TXN AMOUNT: ";
-            len += 12;
             str += Bytes2String(inp.Trans_Amt);
-            len += S_Trans_Amt;
             str += "; ";
-            len += 2;
 
             str += "ADD FIELD1: ";
-            len += 12;
 
             int fldlen = fn.StrLn(inp.addfield1, 0, 50);
             if (fldlen > 0)
             {
                 str += Bytes2String2(inp.addfield1, 0, fldlen);
-                len += fldlen;
             }
             else
             {
                 str += "NONE";
-                len += 4;
             }
             str += "; ";
-            len += 2;
 
             str += "ADD FIELD2: ";
-            len += 12;
 
             fldlen = fn.StrLn(inp.addfield2, 0, 50);
             if (fldlen > 0)
             {
                 str += Bytes2String2(inp.addfield2, 0, fldlen);
-                len += fldlen;
             }
             else
             {
                 str += "NONE";
-                len += 4;
             }
             str += "; ";
-            len += 2;
 
             str += "ADD FIELD3: ";
-            len += 12;
 
             fldlen = fn.StrLn(inp.addfield3, 0, 50);
             if (fldlen > 0)
             {
                 str += Bytes2String2(inp.addfield3, 0, fldlen);
-                len += fldlen;
             }
             else
             {
                 str += "NONE";
-                len += 4;
             }
             str += "; ";
-            len += 2;
 
             str += "ADD FIELD4: ";
-            len += 12;
 
             fldlen = fn.StrLn(inp.addfield4, 0, 50);
             if (fldlen > 0)
             {
                 str += Bytes2String2(inp.addfield4, 0, fldlen);
-                len += fldlen;
             }
             else
             {
                 str += "NONE";
-                len += 4;
             }
             str += "; ";
-            len += 2;
 
             str += "ADD FIELD5: ";
-            len += 12;
             fldlen = fn.StrLn(inp.addfield5, 0, 50);
             if (fldlen > 0)
             {
                 str += Bytes2String2(inp.addfield5, 0, fldlen);
-                len += fldlen;
             }
             else
             {
                 str += "NONE";
-                len += 4;
             }
             str += "; ";
-            len += 2;
 
             return str;
         }
@@ -1073,18 +1020,15 @@ namespace dotNET_ECRLIB
 
         public static string mirrorMessage()
         {
-            byte[] ret = new byte[30];
             return MIRROR_MSG;
         }
 
         // The mirror text as the hex of the bytes the terminal sent, so Arabic (UTF-8) survives.
         public static string mirrorMessageArabic()
         {
-            string hexAsString = "";
             string msg = MIRROR_MSG;
-            byte[] ret = ((object)msg == MIRROR_MSG_OF_BYTES) ? MIRROR_MSG_BYTES : String2Bytes(msg);
-            hexAsString = fn.HexToAscString2(ret, ret.Length);
-            return hexAsString;
+            byte[] ret = ReferenceEquals(msg, MIRROR_MSG_OF_BYTES) ? MIRROR_MSG_BYTES : String2Bytes(msg);
+            return fn.HexToAscString2(ret, ret.Length);
         }
 
         // Keeps the 30 bytes of mirror text at pos beside the text that MIRROR_MSG is set to.
@@ -1107,16 +1051,11 @@ namespace dotNET_ECRLIB
 
         public bool checkDeviceFn(out byte[] tid)
         {
-            int ret = 0;
             int numTries = 0;
             tid = String2Bytes("TID UNAVAILABLE ");
             int maxTries = 9;
             byte[] checkDevCmd = new byte[4];
-            byte[] respMsg = new byte[60];
-            byte[] response = new byte[2];
-            byte[] Msg_Id = new byte[S_ECR_Recpt_No];
             byte[] changeEcrDevCmd = new byte[S_ECR_Recpt_No];
-            string outChkFile = DateTime.Now.ToString("yyyy-MM-dd") + "_chkDvcs.txt";
             byte[] respMsgBuffer = new byte[2048];
             int transmitStatus = -1;
 
@@ -1139,9 +1078,8 @@ namespace dotNET_ECRLIB
                 checkDevCmd[3] = fn.CalcLRC(checkDevCmd, 1, 2);
 
                 // DLL Version
-                string versionString = ECRLIB_VER;
-                logging.WriteLog_1(log, "#=============== CustomDLL: " + versionString + " =============# [CHECK DEVICE] - " + commsType.ToString(), szOutFile);
-                logging.WriteLog_1(log, "#=============== CustomDLL: " + versionString + " =============# [CHECK DEVICE] - " + commsType.ToString(), szOutFile_rcvd);
+                logging.WriteLog_1(log, "#=============== CustomDLL: " + ECRLIB_VER + " =============# [CHECK DEVICE] - " + commsType.ToString(), szOutFile);
+                logging.WriteLog_1(log, "#=============== CustomDLL: " + ECRLIB_VER + " =============# [CHECK DEVICE] - " + commsType.ToString(), szOutFile_rcvd);
 
                 MIRROR_MSG = "";
 
@@ -1195,7 +1133,6 @@ namespace dotNET_ECRLIB
                     else
                     {
                         logging.WriteLog_1(log, "CHKDEVICE SCRIPT WRITE OK", szOutFile);
-                        transmitStatus = -1;
                         transmitStatus = comms.ReadData(log, szOutFile, out respMsgBuffer, 3, 0, 18);
                         if (transmitStatus <= 0)
                         {
@@ -1232,7 +1169,6 @@ namespace dotNET_ECRLIB
                                         changeEcrDevCmd[7] = fn.CalcLRC(changeEcrDevCmd, 0x01, 0x06);
 
                                         // CHANGE COMMAND TO SET THE ECR MODES TO WHAT THE DLL HAS REQUESTED
-                                        transmitStatus = 0;
                                         transmitStatus = comms.SendData(log, szOutFile, changeEcrDevCmd, 8);
                                         if (transmitStatus != 8)
                                         {
@@ -1248,7 +1184,6 @@ namespace dotNET_ECRLIB
                                         }
                                         fn.ClrIt(respMsgBuffer, 0, respMsgBuffer.Length);
 
-                                        transmitStatus = -1;
                                         transmitStatus = comms.ReadData(log, szOutFile, out respMsgBuffer, 3, 0, 18);
                                         if (transmitStatus <= 0)
                                         {
