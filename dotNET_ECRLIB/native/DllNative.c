@@ -87,10 +87,11 @@ int BuildReqMsg(unsigned char *Txn, unsigned char *Msg, unsigned char *Rcpt, uns
     return pos + 2;
 }
 
-int Test2(unsigned char *a, unsigned char *b, unsigned char *c, unsigned char *d, unsigned char *a1, unsigned char *a2, unsigned char *a3,
-          unsigned char *a4, unsigned char *a5, int log, unsigned char *bfr, int cnst, unsigned char *bf2, int ln)
+int Test2(unsigned char *Txn, unsigned char *Msg, unsigned char *Rcpt, unsigned char *S1, unsigned char *A1, unsigned char *A2,
+          unsigned char *A3, unsigned char *A4, unsigned char *A5, int log, unsigned char *arr, int ecrConst,
+          unsigned char *CustomData, int CustomDataLn)
 {
-    return BuildReqMsg(a, b, c, d, a1, a2, a3, a4, a5, log, bfr, cnst, bf2, ln);
+    return BuildReqMsg(Txn, Msg, Rcpt, S1, A1, A2, A3, A4, A5, log, arr, ecrConst, CustomData, CustomDataLn);
 }
 
 /* 1 when the text field at fld (len bytes) is the NUL-ended string want */

@@ -19,6 +19,7 @@ namespace dotNET_ECRLIB
         const int S_ECR_Recpt_No = 10;
         const int S_Trans_Amt = 12;
         const int MAX_WRITE = 4096;
+        const int START_CMD_TRIES = 10;
 
         const string ECRLIB_VER = "ver-20260204_CW00x64";
 
@@ -58,7 +59,7 @@ namespace dotNET_ECRLIB
         [DllImport("DllNative.dll",
             CallingConvention = CallingConvention.Cdecl,
             CharSet = CharSet.Ansi)]
-        static extern int Test2(byte[] a, byte[] b, byte[] c, byte[] d, byte[] a1, byte[] a2, byte[] a3, byte[] a4, byte[] a5, int log, byte[] bfr, int cnst, byte[] bf2, int ln);
+        static extern int Test2(byte[] Txn, byte[] Msg, byte[] Rcpt, byte[] S1, byte[] A1, byte[] A2, byte[] A3, byte[] A4, byte[] A5, int log, byte[] arr, int ecrConst, byte[] CustomData, int CustomDataLn);
 
         [DllImport("DllNative.dll",
             CallingConvention = CallingConvention.Cdecl,
@@ -232,8 +233,8 @@ namespace dotNET_ECRLIB
             byte[] retBuffer = new byte[20000];
             int retry_5 = 0;
             int verifyEcrNo = 0;
-            byte[] retryRquested = new byte[50];
-            string retryFName = "CONFIG_COMMS.txt";
+            byte[] timeoutDigits = new byte[50];
+            string configFName = "CONFIG_COMMS.txt";
             int timeOut_tmp = 0;
 
             // DLL Version
@@ -309,7 +310,7 @@ namespace dotNET_ECRLIB
                 return 1;
             }
 
-            if (commsType == 3)
+            if (commsType == COMMS_BT)
             {
                 int i = 0;
                 btConnStatus = comms.getBtConnStatus();
@@ -341,7 +342,7 @@ namespace dotNET_ECRLIB
             {
                 if (comms.SendData(log, szOutFile, startCmd, len) != len)
                 {
-                    if (retryCnt < S_ECR_Recpt_No)
+                    if (retryCnt < START_CMD_TRIES)
                     {
                         logging.WriteLog_1(log, "ERROR IN SENDING START COMMAND - TRY AGAIN", szOutFile);
                         retryCnt++;
@@ -370,7 +371,7 @@ namespace dotNET_ECRLIB
                     {
                         logging.WriteLog_1(log, "ERROR IN RECEIVING ACK FOR START COMMAND", szOutFile);
 
-                        if (retryCnt >= S_ECR_Recpt_No)
+                        if (retryCnt >= START_CMD_TRIES)
                         {
                             comms.CloseConnection(log, szOutFile, 1);
 
@@ -393,7 +394,7 @@ namespace dotNET_ECRLIB
                     }
                     else
                     {
-                        if (retryCnt >= S_ECR_Recpt_No)
+                        if (retryCnt >= START_CMD_TRIES)
                         {
                             break;
                         }
@@ -459,15 +460,15 @@ namespace dotNET_ECRLIB
                     }
                     else
                     {
-                        fn.ClrIt(retryRquested, 0, retryRquested.Length);
-                        if (fn.GetBytesFromFile(out retryRquested, retryFName, 3) == 1)
+                        fn.ClrIt(timeoutDigits, 0, timeoutDigits.Length);
+                        if (fn.GetBytesFromFile(out timeoutDigits, configFName, 3) == 1)
                         {
                             timeOut_tmp = 0;
                             for (int i = 0; i < 3; i++)
                             {
-                                if (retryRquested[i] - 0x30 >= 0 && retryRquested[i] - 0x30 <= 9)
+                                if (timeoutDigits[i] - 0x30 >= 0 && timeoutDigits[i] - 0x30 <= 9)
                                 {
-                                    timeOut_tmp = (10 * timeOut_tmp) + (retryRquested[i] - 0x30);
+                                    timeOut_tmp = (10 * timeOut_tmp) + (timeoutDigits[i] - 0x30);
                                 }
                                 else
                                 {
@@ -523,7 +524,7 @@ namespace dotNET_ECRLIB
                         verifyTxnResp = 1;
                         continue;
                     }
-                    else if (response[0] == 0x02 && response[4] == 0x11) // 0x11 is mirror Data Identifier
+                    else if (response[0] == STX && response[4] == 0x11) // 0x11 is mirror Data Identifier
                     {
                         if (fn.CmpBuf(response, String2Bytes("WRONG PIN"), 5, 0, 9) == 0)
                         {
@@ -539,7 +540,7 @@ namespace dotNET_ECRLIB
                         verifyTxnResp = 1;
                         continue;
                     }
-                    else if (response[0] == 0x06 && response[1] == 0x02 && response[5] == 0x11) // 0x11 is mirror Data Identifier
+                    else if (response[0] == 0x06 && response[1] == STX && response[5] == 0x11) // 0x11 is mirror Data Identifier
                     {
                         if (fn.CmpBuf(response, String2Bytes("REENTER PIN"), 6, 0, 11) == 0)
                         {
@@ -561,7 +562,7 @@ namespace dotNET_ECRLIB
                         int STX_index = 0;
                         for (int i = 0; i < respLen; i++)
                         {
-                            if (response[i] == 0x02 && response[i + 3] == 82 && response[i + 4] == 83 && response[i + 5] == 80)
+                            if (response[i] == STX && response[i + 3] == 82 && response[i + 4] == 83 && response[i + 5] == 80)
                             {
                                 STX_index = i;
                                 break;
@@ -571,16 +572,16 @@ namespace dotNET_ECRLIB
                         int ETX_index = respLen - 1;
                         for (; ETX_index > 0; ETX_index--)
                         {
-                            if (response[ETX_index] == 0x03)
+                            if (response[ETX_index] == ETX)
                             {
-                                if (response[ETX_index - 1] == 0x03) ETX_index--;
+                                if (response[ETX_index - 1] == ETX) ETX_index--;
                                 break;
                             }
                         }
 
                         byte retVerLRC = fn.CalcLRC(response, STX_index + 1, ETX_index);
 
-                        if (response[0] == 0x02 && response[ETX_index] == 0x03 && fn.CmpBuf(response, String2Bytes("MSG"), 1, 0, 3) != 0)
+                        if (response[0] == STX && response[ETX_index] == ETX && fn.CmpBuf(response, String2Bytes("MSG"), 1, 0, 3) != 0)
                         {
                             if (response[ETX_index + 1] == retVerLRC || response[1] == 0x02)
                             {
@@ -608,19 +609,19 @@ namespace dotNET_ECRLIB
                             }
                         }
 
-                        if (response[0] == 0x02 && fn.CmpBuf(response, String2Bytes("MSG"), 1, 0, 3) != 0)
+                        if (response[0] == STX && fn.CmpBuf(response, String2Bytes("MSG"), 1, 0, 3) != 0)
                         {
                             MIRROR_MSG = "Waiting for valid response ";
                             logging.WriteLog_1(log, "Invalid Response Received ", szOutFile);
                         }
-                        else if (response[0] == 0x02 && response[4] == 0x01 && response[5] == 0x01)
+                        else if (response[0] == STX && response[4] == 0x01 && response[5] == 0x01)
                         {
                             logging.WriteLog_1(log, "Junk Data Received ", szOutFile);
                         }
                         else
                         {
                             //Check if the response contains Mirror message - This is to Read the 'Is card blocked Message'
-                            if (response[0] == 0x02 && response[4] == 0x11) // 0x11 is mirror Data Identifier
+                            if (response[0] == STX && response[4] == 0x11) // 0x11 is mirror Data Identifier
                             {
                                 if (fn.CmpBuf(response, String2Bytes("REENTER PIN"), 5, 0, 11) == 0)
                                 {
@@ -665,7 +666,7 @@ namespace dotNET_ECRLIB
                                 }
 
                             }
-                            else if (respLen >= 2 && response[0] == 0x02 && response[respLen - 2] == 0x03)
+                            else if (respLen >= 2 && response[0] == STX && response[respLen - 2] == ETX)
                             {
                                 responseReceived = true;
                                 MIRROR_MSG = "Response Received ";
@@ -693,7 +694,7 @@ namespace dotNET_ECRLIB
                                     comms.OpenConnection(log, szOutFile);
                                 }
 
-                                errVal = comms.SendData(log, szOutFile, new byte[3] { 0x02, 0x0F, 0x03 }, 3);
+                                errVal = comms.SendData(log, szOutFile, new byte[3] { STX, 0x0F, ETX }, 3);
                                 verifyEcrNo = 1;
 
                                 if (errVal != 3)
@@ -724,7 +725,7 @@ namespace dotNET_ECRLIB
                             comms.OpenConnection(log, szOutFile);
                         }
 
-                        errVal = comms.SendData(log, szOutFile, new byte[3] { 0x02, 0x0F, 0x03 }, 3);
+                        errVal = comms.SendData(log, szOutFile, new byte[3] { STX, 0x0F, ETX }, 3);
                         verifyEcrNo = 1;
 
                         if (errVal != 3)
@@ -933,7 +934,7 @@ namespace dotNET_ECRLIB
             int fldlen = fn.StrLn(inp.addfield1, 0, 50);
             if (fldlen > 0)
             {
-                str += Bytes2String2(inp.addfield1, 0, fldlen);
+                str += Bytes2String(inp.addfield1, 0, fldlen);
             }
             else
             {
@@ -946,7 +947,7 @@ namespace dotNET_ECRLIB
             fldlen = fn.StrLn(inp.addfield2, 0, 50);
             if (fldlen > 0)
             {
-                str += Bytes2String2(inp.addfield2, 0, fldlen);
+                str += Bytes2String(inp.addfield2, 0, fldlen);
             }
             else
             {
@@ -959,7 +960,7 @@ namespace dotNET_ECRLIB
             fldlen = fn.StrLn(inp.addfield3, 0, 50);
             if (fldlen > 0)
             {
-                str += Bytes2String2(inp.addfield3, 0, fldlen);
+                str += Bytes2String(inp.addfield3, 0, fldlen);
             }
             else
             {
@@ -972,7 +973,7 @@ namespace dotNET_ECRLIB
             fldlen = fn.StrLn(inp.addfield4, 0, 50);
             if (fldlen > 0)
             {
-                str += Bytes2String2(inp.addfield4, 0, fldlen);
+                str += Bytes2String(inp.addfield4, 0, fldlen);
             }
             else
             {
@@ -984,7 +985,7 @@ namespace dotNET_ECRLIB
             fldlen = fn.StrLn(inp.addfield5, 0, 50);
             if (fldlen > 0)
             {
-                str += Bytes2String2(inp.addfield5, 0, fldlen);
+                str += Bytes2String(inp.addfield5, 0, fldlen);
             }
             else
             {
@@ -1037,7 +1038,7 @@ namespace dotNET_ECRLIB
             byte[] msgBytes = new byte[30];
             fn.MoveIt(msgBytes, response, 0, pos, 30);
             MIRROR_MSG_BYTES = msgBytes;
-            MIRROR_MSG_OF_BYTES = Bytes2String2(response, pos, 30);
+            MIRROR_MSG_OF_BYTES = Bytes2String(response, pos, 30);
             return MIRROR_MSG_OF_BYTES;
         }
 
@@ -1089,7 +1090,7 @@ namespace dotNET_ECRLIB
                     return false;
                 }
 
-                if (commsType == 3)
+                if (commsType == COMMS_BT)
                 {
                     int i = 0;
                     btConnStatus = comms.getBtConnStatus();
@@ -1210,7 +1211,7 @@ namespace dotNET_ECRLIB
                                     logging.WriteLog_1(log, "CHKDEVICE RCVD ACK OK TID absent", szOutFile);
                                 }
 
-                                if (commsType != 3) comms.CloseConnection(log, szOutFile, 1);
+                                if (commsType != COMMS_BT) comms.CloseConnection(log, szOutFile, 1);
                                 return true;
                             }
                             else
@@ -1233,7 +1234,7 @@ namespace dotNET_ECRLIB
                 Console.WriteLine("Exception in checkDeviceFn: " + e.Message);
             }
 
-            if (commsType != 3)
+            if (commsType != COMMS_BT)
                 comms.CloseConnection(log, szOutFile, 0);
             logging.WriteLog_1(log, "=====================================================", szOutFile);
             return false;
@@ -1241,7 +1242,7 @@ namespace dotNET_ECRLIB
 
         private static byte[] String2Bytes(string s) { return Encoding.ASCII.GetBytes(s); }
         private static string Bytes2String(byte[] b) { return b == null ? "" : Encoding.ASCII.GetString(b); }
-        private static string Bytes2String2(byte[] b, int pos, int ln) { return Encoding.ASCII.GetString(b, pos, ln); }
+        private static string Bytes2String(byte[] b, int pos, int ln) { return Encoding.ASCII.GetString(b, pos, ln); }
 
         public bool getBtConnStatus()
         {
@@ -1260,7 +1261,7 @@ namespace dotNET_ECRLIB
         {
             if (comms != null)
             {
-                if (comms.GetCommsType() == 3) comms.CloseConnection(log, szOutFile, 0);
+                if (comms.GetCommsType() == COMMS_BT) comms.CloseConnection(log, szOutFile, 0);
             }
         }
 
@@ -1269,7 +1270,7 @@ namespace dotNET_ECRLIB
             SetComms(1, cm);
             if (comms != null)
             {
-                if (comms.GetCommsType() == 3)
+                if (comms.GetCommsType() == COMMS_BT)
                 {
                     comms.OpenConnection(log, szOutFile);
                     btConnTmr.Start();
